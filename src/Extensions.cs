@@ -1,0 +1,18 @@
+#nullable disable
+/// <summary>
+/// Yields one byte per call.
+/// </summary>
+internal abstract class ByteSource
+{
+    public abstract byte NextByte();
+}
+
+[Skip]
+internal struct Ticket
+{
+    /// <summary>
+    /// Set once in the constructor and read-only afterwards.
+    /// </summary>
+    public readonly int Number;
+    public Ticket(int number) => Number = number;
+}

@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+internal sealed class KeyedRegistry
+{
+    private Dictionary<ChunkSource, ChunkCache> entries;
+    private object dictLock = new();
+}

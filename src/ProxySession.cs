@@ -1,0 +1,130 @@
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+using System.Net;
+using System.Text;
+using SharedUtils;
+using PacketParser.Packets;
+
+/// <summary>
+/// Processes incoming HTTP and forwards traffic
+/// </summary>
+internal sealed partial class ProxySession : ConnectionBase
+{
+    readonly IDictionary<ushort, ushort> portmap;
+
+    public ProxySession(CancellationToken ct, IPAddress ip, ushort port, IDictionary<ushort,ushort> _portmap) : base(ct, ip, port) { 
+        portmap = _portmap; 
+    }
+
+    private static readonly byte[] okResponse = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+   
+    async override public Task Process(TcpClient client, ConnectionKey endpoint, ConcurrentDictionary<ConnectionKey, Task> activeConnections, AsyncLogger relayOptions, ActionPlanner sessionInfo, bool secureFlag, bool keepAlive, bool logTraffic, ushort localPort, ushort remotePort)
+    {
+        using var stream = client.GetStream();
+        using var ProxyReader = new StreamReader(stream);
+        string? request_line = string.Empty;
+        var headers = new List<string>();
+        var task_cts = new TaskCompletionSource<bool>();
+
+        var request_cts = cct.Register(() => task_cts.SetCanceled());
+        try
+        {
+            var readTask = ProxyReader.ReadLineAsync();
+            if (await Task.WhenAny(readTask, task_cts.Task) == readTask)
+            {
+                request_line = readTask.Result;
+                while (!cct.IsCancellationRequested)
+                {
+                    readTask = ProxyReader.ReadLineAsync();
+                    if (await Task.WhenAny(readTask, task_cts.Task) != readTask)
+                    {
+                        break;
+                    }
+                    var line = readTask.Result;
+
+                    if (string.IsNullOrEmpty(line))
+                    {
+                        break;
+                    }
+                    headers.Add(line);
+                }
+            }
+        }
+        finally
+        {
+            request_cts.Dispose();
+        }
+
+        if (TryParseMethod(request_line, out HttpPacket.RequestMethods method))
+        {
+            if (method == HttpPacket.RequestMethods.CONNECT)
+            {
+                // treat this as an opaque pipe
+                string? host = request_line.Split(' ').Skip(1).FirstOrDefault();
+                if (string.IsNullOrEmpty(host))
+                {
+                    return;
+                }
+                ushort port = 80;
+                string? hostname;
+                if (host.Contains(':'))
+                {
+                    string[] hp = host.Split(':');
+                    hostname = hp[0];
+                    ushort.TryParse(hp[1], out port);
+                }
+                else
+                {
+                    hostname = host;
+                }
+                await LogAsync($"Forwarding {client.Client.RemoteEndPoint.ToString()} to {hostname}:{port}", Logger.EventLogEntryType.Information, false);
+
+                ushort mappedPort = port;
+                if (portmap.ContainsKey(port))
+                {
+                    mappedPort = portmap[port];
+                }
+                await WriteBanner(stream);
+
+                using var tunnel = new HandshakeReader(client, endpoint, activeConnections, relayOptions, sessionInfo, (false, secureFlag), keepAlive, logTraffic, ip, mappedPort, port, localPort, remotePort, null);
+                tunnel.SetHostname(hostname);
+                tunnel.Config = _config;
+                await tunnel.Tunnel(cct);
+            }
+            else if (_config.Item1 == HandshakeReader.RelayMode.forward || _config.Item1 == HandshakeReader.RelayMode.encrypt)
+            {
+                task_cts.SetCanceled();
+
+                byte[]? httpResp = null;
+                if (request_line != null)
+                {
+                    var lines = new List<string> { request_line };
+                    lines.AddRange(headers);
+                    lines.Add("\r\n");
+                    string req = string.Join("\r\n", lines);
+                    httpResp = Encoding.ASCII.GetBytes(req);
+                }
+
+                var port = _config.Item3;
+                if (portmap.ContainsKey(_config.Item3))
+                {
+                    port = portmap[_config.Item3];
+                }
+                using var tunnel = new HandshakeReader(client, endpoint, activeConnections, relayOptions, sessionInfo, (false, secureFlag), keepAlive, logTraffic, ip, port, _config.Item3, localPort, remotePort, httpResp);
+                tunnel.SetHostname(_config.Item2);
+                tunnel.Config = _config;
+                await tunnel.Tunnel(cct);
+            }
+            else
+            {
+                await LogAsync($"Unsupported {method} requested from {EndpointDescription}", Logger.EventLogEntryType.Warning, false);
+            }
+        }
+    }
+
+    private async Task WriteBanner(NetworkStream stream)
+    {
+        await stream.WriteAsync(okResponse, 0, okResponse.Length, cct);
+        await stream.FlushAsync(cct);
+    }
+}

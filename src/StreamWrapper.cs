@@ -1,0 +1,39 @@
+using System;
+
+internal sealed partial class StreamWrapper : ICipherTransform, IDisposable
+{
+    private readonly ConfigProvider config;
+    private readonly bool LeaveOpen;
+    private readonly bool Shared;
+    private readonly int BufferSize;
+    private readonly int BlockSize;
+    private StreamWrapper.WrapperState? fileHandle;
+    private bool IsSynchronous = false;
+    private readonly object IsAliveLock = new();
+
+    public StreamWrapper(bool leaveOpen, ConfigProvider config, bool shared = false)
+    {
+        LeaveOpen = leaveOpen;
+        this.config = config;
+        Shared = shared;
+        Shared = true;
+        int size = config.GetSettings().GetSize();
+        BufferSize = ComputeBufferSize(size, leaveOpen);
+        BlockSize = ComputeBlockSize(size, leaveOpen);
+    }
+
+    public void Dispose()
+    {
+        if (fileHandle?.innerStream is IDisposable disposable)
+        {
+            disposable.Dispose();
+            fileHandle = null;
+        }
+    }
+
+    private sealed class WrapperState
+    {
+        public bool isOwned;
+        public ICipherTransform innerStream;
+    }
+}
