@@ -75,4 +75,37 @@ internal sealed class ByteBufferStream : StreamSource, IDisposable
         isOpen = true;
     }
 
+    public override bool HasPending()
+    {
+        return isOpen && endpos < length;
+    }
+
+    public override void Release(long position)
+    {
+        if (!isOpen)
+            return;
+
+        offset = (int)Math.Clamp(position, offset, length);
+        endpos = Math.Max(endpos, offset);
+    }
+
+    public override long Advance(long position, int count)
+    {
+        if (!isOpen)
+            throw new ObjectDisposedException(null);
+
+        endpos = (int)Math.Clamp(position + count, offset, length);
+        return endpos;
+    }
+
+    public override void SetPosition(long position)
+    {
+        if (!isOpen)
+            throw new ObjectDisposedException(null);
+
+        if (position < offset || position > length)
+            throw new ArgumentOutOfRangeException();
+
+        endpos = (int)position;
+    }
 }

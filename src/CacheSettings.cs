@@ -19,4 +19,40 @@ internal sealed partial class CacheSettings
 
         cacheAndLoadData();
     }
+
+    /// <summary>
+    /// The one instance.
+    /// </summary>
+    internal static CacheSettings ayh()
+    {
+        return LazyInitializer.EnsureInitialized(ref instance, () => new CacheSettings());
+    }
+
+    /// <summary>
+    /// Keeps the newest item of each session.
+    /// </summary>
+    internal void ayh(CacheModel.CacheItem item)
+    {
+        lock (dbLock)
+        {
+            msgCache.RemoveAll(cached => cached.SessionId == item.SessionId);
+            msgCache.Add(item);
+        }
+    }
+
+    /// <summary>
+    /// The share of maxWalSize that the kept items' sizes add up to.
+    /// </summary>
+    internal double caw()
+    {
+        lock (dbLock)
+        {
+            return (double)msgCache.Sum(cached => cached.Size) / maxWalSize;
+        }
+    }
+
+    private void cacheAndLoadData()
+    {
+        lastCheckpointTime = DateTime.UtcNow;
+    }
 }

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using SharedUtils;
 using PacketParser;
-using PacketParser.CleartextDictionary;
 
 internal sealed partial class CounterKeyDerivation : DeriveBytes
 {
@@ -94,6 +93,15 @@ internal sealed class SessionContext : ByteSource
     public SessionContext()
     {
     }
+
+    public override byte NextByte()
+    {
+        return tag?.Value ?? 0;
+    }
+}
+internal sealed class TaggedItem
+{
+    public byte Value;
 }
 internal sealed class RetryState
 {

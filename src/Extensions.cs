@@ -16,3 +16,7 @@ internal struct Ticket
     public readonly int Number;
     public Ticket(int number) => Number = number;
 }
+
+internal sealed class SkipAttribute : Attribute
+{
+}

@@ -22,4 +22,17 @@ internal static partial class PlatformChecks
             }
         }
     }
+
+    private static bool CanQueryPlatform()
+    {
+        return IsWindowsVista;
+    }
+
+    /// <summary>
+    /// Whether the OS is Windows Vista SP2 (6.0.6002) or later.
+    /// </summary>
+    private static bool QueryPlatform(OperatingSystem os)
+    {
+        return os.Version >= new Version(6, 0, 6002);
+    }
 }

@@ -13,7 +13,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 
-internal sealed class TunnelRelay
+internal sealed partial class TunnelRelay
 {
     #region parameters
     static int bedtime = 60;
@@ -90,7 +90,7 @@ internal sealed class TunnelRelay
             try
             {
                 if (this.Primary != null)
-                    await this.Primary.adn();
+                    await this.Primary.FlushAsync();
             }
             catch
             {

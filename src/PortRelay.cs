@@ -71,7 +71,7 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 				TaskCompletionSource<bool> taskCompletionSource = new TaskCompletionSource<bool>();
 
 				// We also create a cancellationTokenRegistration. This will allow to stop the TCP reading thread if the CancellationToken is cancelled.
-				var cancellationTokenRegistration = this.GetCancellationToken().Register(() =>
+				var cancellationTokenRegistration = this.CancellationToken.Register(() =>
 				{
 					// The reading thread is cancelled. Set the TaskCompletionSource to stop the waiting.
 					taskCompletionSource.SetResult(true);
@@ -108,16 +108,16 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 						// the handshake while the original port is still passed alongside it.
 						if (bag.ContainsKey(port)) mappedPort = bag[port];
 						HandshakeReader clientHandler = new HandshakeReader(client, target, activeTasks, options, planner, (false, isSecure),
-							isRelay, keepAlive, this.GetClientIp(), mappedPort, port, localPort, remotePort, null);
+							isRelay, keepAlive, this.ipAddress, mappedPort, port, localPort, remotePort, null);
 						// The address comes from the first line, not from the socket, so the
 						// handshake targets what the client announced.
-						clientHandler.SetIpAddress(ipAddress.ToString());
+						clientHandler.SetRemoteHost(ipAddress.ToString());
 						clientHandler.ipAddressServer = this.ipAddress;
 						// Disposing the reader after the handshake happens before the stream
 						// reader and network stream are disposed by the outer using blocks.
 						using (clientHandler)
 						{
-							await clientHandler.StartHandshakeAsync(this.GetCancellationToken());
+							await clientHandler.RunAsync(this.CancellationToken);
 						}
 					}
 					else
@@ -131,6 +131,20 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 				}
 			}
 		}
+	}
+
+	/// <summary>
+	/// Parses the first line: protocol, source and destination address, source and destination port,
+	/// separated by single spaces.
+	/// </summary>
+	internal static bool HandleTCPParams(string line, out string proto, out IPAddress source, out IPAddress destination, out ushort sourcePort, out ushort destinationPort)
+	{
+		string[] fields = line?.Split(' ') ?? Array.Empty<string>();
+		proto = fields.Length == 5 ? fields[0] : null;
+		source = destination = null;
+		sourcePort = destinationPort = 0;
+		return fields.Length == 5 && IPAddress.TryParse(fields[1], out source) && IPAddress.TryParse(fields[2], out destination)
+			&& ushort.TryParse(fields[3], out sourcePort) && ushort.TryParse(fields[4], out destinationPort);
 	}
 
 	#endregion

@@ -18,7 +18,7 @@ internal sealed partial class ProxySession : ConnectionBase
 
     private static readonly byte[] okResponse = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
    
-    async override public Task Process(TcpClient client, ConnectionKey endpoint, ConcurrentDictionary<ConnectionKey, Task> activeConnections, AsyncLogger relayOptions, ActionPlanner sessionInfo, bool secureFlag, bool keepAlive, bool logTraffic, ushort localPort, ushort remotePort)
+    protected override async Task HandleClientAsync(TcpClient client, ConnectionKey endpoint, ConcurrentDictionary<ConnectionKey, Task> activeConnections, AsyncLogger relayOptions, ActionPlanner sessionInfo, bool secureFlag, bool keepAlive, bool logTraffic, ushort localPort, ushort remotePort)
     {
         using var stream = client.GetStream();
         using var ProxyReader = new StreamReader(stream);
@@ -26,14 +26,14 @@ internal sealed partial class ProxySession : ConnectionBase
         var headers = new List<string>();
         var task_cts = new TaskCompletionSource<bool>();
 
-        var request_cts = cct.Register(() => task_cts.SetCanceled());
+        var request_cts = CancellationToken.Register(() => task_cts.SetCanceled());
         try
         {
             var readTask = ProxyReader.ReadLineAsync();
             if (await Task.WhenAny(readTask, task_cts.Task) == readTask)
             {
                 request_line = readTask.Result;
-                while (!cct.IsCancellationRequested)
+                while (!CancellationToken.IsCancellationRequested)
                 {
                     readTask = ProxyReader.ReadLineAsync();
                     if (await Task.WhenAny(readTask, task_cts.Task) != readTask)
@@ -86,10 +86,10 @@ internal sealed partial class ProxySession : ConnectionBase
                 }
                 await WriteBanner(stream);
 
-                using var tunnel = new HandshakeReader(client, endpoint, activeConnections, relayOptions, sessionInfo, (false, secureFlag), keepAlive, logTraffic, ip, mappedPort, port, localPort, remotePort, null);
-                tunnel.SetHostname(hostname);
+                using var tunnel = new HandshakeReader(client, endpoint, activeConnections, relayOptions, sessionInfo, (false, secureFlag), keepAlive, logTraffic, ipAddress, mappedPort, port, localPort, remotePort, null);
+                tunnel.SetRemoteHost(hostname);
                 tunnel.Config = _config;
-                await tunnel.Tunnel(cct);
+                await tunnel.RunAsync(CancellationToken);
             }
             else if (_config.Item1 == HandshakeReader.RelayMode.forward || _config.Item1 == HandshakeReader.RelayMode.encrypt)
             {
@@ -110,10 +110,10 @@ internal sealed partial class ProxySession : ConnectionBase
                 {
                     port = portmap[_config.Item3];
                 }
-                using var tunnel = new HandshakeReader(client, endpoint, activeConnections, relayOptions, sessionInfo, (false, secureFlag), keepAlive, logTraffic, ip, port, _config.Item3, localPort, remotePort, httpResp);
-                tunnel.SetHostname(_config.Item2);
+                using var tunnel = new HandshakeReader(client, endpoint, activeConnections, relayOptions, sessionInfo, (false, secureFlag), keepAlive, logTraffic, ipAddress, port, _config.Item3, localPort, remotePort, httpResp);
+                tunnel.SetRemoteHost(_config.Item2);
                 tunnel.Config = _config;
-                await tunnel.Tunnel(cct);
+                await tunnel.RunAsync(CancellationToken);
             }
             else
             {
@@ -124,7 +124,17 @@ internal sealed partial class ProxySession : ConnectionBase
 
     private async Task WriteBanner(NetworkStream stream)
     {
-        await stream.WriteAsync(okResponse, 0, okResponse.Length, cct);
-        await stream.FlushAsync(cct);
+        await stream.WriteAsync(okResponse, 0, okResponse.Length, CancellationToken);
+        await stream.FlushAsync(CancellationToken);
+    }
+
+    /// <summary>
+    /// Reads the request line's first word as an HTTP method; false for null, empty or unknown.
+    /// </summary>
+    internal static bool TryParseMethod(string? requestLine, out HttpPacket.RequestMethods method)
+    {
+        method = default;
+        string? word = requestLine?.Split(' ')[0];
+        return Enum.GetNames<HttpPacket.RequestMethods>().Contains(word) && Enum.TryParse(word, out method);
     }
 }

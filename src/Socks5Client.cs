@@ -8,7 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using SharedUtils.Logger;
+using static SharedUtils.Logger;
 
 internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposable
 {
@@ -23,7 +23,7 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
     /// <summary>
     /// Negotiate SOCKS5 protocol
     /// </summary>
-    public async Task ProcessAsync(
+    protected override async Task HandleClientAsync(
         TcpClient client,
         ConnectionKey credentials,
         ConcurrentDictionary<ConnectionKey, Task> pendingTasks,
@@ -56,7 +56,7 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
                 (false, useTls),
                 keepAlive,
                 allowRemote,
-                GetServerBlindCache(),
+                ipAddress,
                 targetPort,
                 remotePort,
                 localPort,

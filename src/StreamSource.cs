@@ -52,5 +52,13 @@ internal abstract partial class StreamSource : IDisposable
 		Release();
 	}
 
+	/// <summary>
+	/// Releases everything held.
+	/// </summary>
+	public void Release()
+	{
+		Release(long.MaxValue);
+	}
+
 	#endregion
 }

@@ -36,4 +36,38 @@ internal sealed partial class StreamWrapper : ICipherTransform, IDisposable
         public bool isOwned;
         public ICipherTransform innerStream;
     }
+
+    private static int ComputeBufferSize(int size, bool leaveOpen)
+    {
+        return size;
+    }
+
+    private static int ComputeBlockSize(int size, bool leaveOpen)
+    {
+        return Math.Min(size, 16);
+    }
+}
+
+internal interface ICipherTransform
+{
+}
+
+internal sealed class ConfigProvider
+{
+    private readonly int size;
+
+    internal ConfigProvider(int size)
+    {
+        this.size = size;
+    }
+
+    internal ConfigProvider GetSettings()
+    {
+        return this;
+    }
+
+    internal int GetSize()
+    {
+        return size;
+    }
 }
