@@ -52,12 +52,27 @@ public class StartTests
     [Fact]
     public async Task A_relayed_connection_reaches_pcap_over_ip_the_pcap_file_and_the_flow_log()
     {
-        using var echo = Net.Echo();
         string directory = Directory.CreateTempSubdirectory().FullName;
         ushort socksPort = Net.FreePort(), pcapOverIpPort = Net.FreePort();
         using Process program = Run(directory, "--socks", socksPort.ToString(), "--pcapoverip", pcapOverIpPort.ToString(), "-w", "out.pcap", "-f", "flows.log");
         _ = program.StandardOutput.ReadToEndAsync();
         _ = program.StandardError.ReadToEndAsync();
+        try
+        {
+            await RelayAndStopAsync(program, directory, socksPort, pcapOverIpPort);
+        }
+        finally
+        {
+            if (!program.HasExited)
+            {
+                program.Kill();
+            }
+        }
+    }
+
+    private static async Task RelayAndStopAsync(Process program, string directory, ushort socksPort, ushort pcapOverIpPort)
+    {
+        using var echo = Net.Echo();
 
         using NetworkStream peer = await ConnectWhenReadyAsync(pcapOverIpPort);
         byte[] header = new byte[24];
