@@ -122,11 +122,19 @@ internal sealed class HandshakeReader : IDisposable
             CopyAsync(serverStream, clientStream, serverEndPoint, clientEndPoint, false, cancellationToken));
     }
 
+    /// <summary>
+    /// The client's first byte, left unread; -1 when the client closes, or when the server speaks first.
+    /// </summary>
     private async Task<int> PeekAsync(CancellationToken cancellationToken)
     {
         byte[] first = new byte[1];
-        int count = await client.Client.ReceiveAsync(first, SocketFlags.Peek, cancellationToken);
-        return count == 0 ? -1 : first[0];
+        Task<int> fromClient = client.Client.ReceiveAsync(first, SocketFlags.Peek, cancellationToken).AsTask();
+        Task<int> fromServer = server.Client.ReceiveAsync(new byte[1], SocketFlags.Peek, cancellationToken).AsTask();
+        if (await Task.WhenAny(fromClient, fromServer) != fromClient)
+        {
+            return -1;
+        }
+        return await fromClient == 0 ? -1 : first[0];
     }
 
     private static async Task<Stream> ConnectTlsAsync(Stream stream, string serverName, CancellationToken cancellationToken)

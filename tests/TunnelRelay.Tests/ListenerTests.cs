@@ -85,7 +85,7 @@ public class ListenerTests
         using var echo = Net.Echo(Encoding.ASCII.GetBytes("hi"));
         using var stop = new CancellationTokenSource();
         ushort port = Net.FreePort();
-        using var relay = Net.Start(new PortRelay(stop.Token, IPAddress.Loopback, port, new Dictionary<ushort, ushort>()));
+        using var relay = Net.Start(new PortRelay(stop.Token, IPAddress.Loopback, port, new Dictionary<ushort, ushort>()), null, true);
 
         using (var stream = await Net.ConnectAsync(port))
         {
