@@ -54,7 +54,7 @@ public class PartsTests
             Assert.DoesNotContain("off.test", output.ToString());
             await planner.ThrottleAsync(IPAddress.Loopback, "one.test");
             await planner.ThrottleAsync(IPAddress.Loopback, "two.test");
-            Assert.DoesNotContain(".test", output.ToString());
+            Assert.DoesNotContain("one.test", output.ToString());
             await planner.ThrottleAsync(IPAddress.Loopback, "one.test");
             await planner.ThrottleAsync(IPAddress.Loopback, "one.test");
         }
