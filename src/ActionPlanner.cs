@@ -70,10 +70,6 @@ internal sealed class PopularityList<TKey, TValue>
 
     internal void Add(TKey key, TValue value)
     {
-        if (nodes.Remove(key, out var existing))
-        {
-            order.Remove(existing);
-        }
         nodes[key] = order.AddFirst(new KeyValuePair<TKey, TValue>(key, value));
         while (order.Count > capacity)
         {
