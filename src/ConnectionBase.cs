@@ -93,3 +93,22 @@ internal abstract class ConnectionBase : IPacketProcessor, IDisposable
         listener?.Stop();
     }
 }
+
+/// <summary>
+/// Hands a reader one byte a read, so a StreamReader over it takes nothing past the lines it returns:
+/// what the client sent after them stays in the socket for the relay.
+/// </summary>
+internal sealed class UnbufferedReadStream(Stream stream) : Stream
+{
+    public override bool CanRead => true;
+    public override bool CanSeek => false;
+    public override bool CanWrite => false;
+    public override long Length => throw new NotSupportedException();
+    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+    public override void Flush() { }
+    public override int Read(byte[] buffer, int offset, int count) => stream.Read(buffer, offset, Math.Min(count, 1));
+    public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) => stream.ReadAsync(buffer[..Math.Min(buffer.Length, 1)], cancellationToken);
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+}

@@ -27,6 +27,8 @@ internal sealed class HttpListenerHost
         }
 
         var requestTasks = new HashSet<Task> { listener.GetContextAsync() };
+        // Closing the listener on cancellation ends the wait for a request and releases the port.
+        using var registration = cancellationToken.Register(listener.Close);
 
         while (requestTasks.Count > 0 && listener.IsListening && !cancellationToken.IsCancellationRequested)
         {

@@ -177,7 +177,7 @@ internal sealed partial class TunnelRelay
                 // Logged before each attempt, so every retry after a failure leaves its own entry
                 // with the target host and port.
                 await Logger.LogAsync(Strings.bnw(-357265718) + this.Endpoint.Item1 + Strings.bnw(-357262400) + this.Endpoint.Item2.ToString(), Logger.EventLogEntryType.Information, false);
-                var client = new TcpClient();
+                using var client = new TcpClient();
                 try
                 {
                     await client.ConnectAsync(this.Endpoint.Item1, this.Endpoint.Item2);

@@ -61,7 +61,7 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 	{
 		using (NetworkStream networkStream = client.GetStream())
 		{
-			using (StreamReader streamReader = new StreamReader(networkStream))
+			using (StreamReader streamReader = new StreamReader(new UnbufferedReadStream(networkStream)))
 			{
 				string tcpParams = string.Empty;
 				List<string> lines = new List<string>();

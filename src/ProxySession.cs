@@ -21,7 +21,7 @@ internal sealed partial class ProxySession : ConnectionBase
     protected override async Task HandleClientAsync(TcpClient client, ConnectionKey endpoint, ConcurrentDictionary<ConnectionKey, Task> activeConnections, AsyncLogger relayOptions, ActionPlanner sessionInfo, bool secureFlag, bool keepAlive, bool logTraffic, ushort localPort, ushort remotePort)
     {
         using var stream = client.GetStream();
-        using var ProxyReader = new StreamReader(stream);
+        using var ProxyReader = new StreamReader(new UnbufferedReadStream(stream));
         string? request_line = string.Empty;
         var headers = new List<string>();
         var task_cts = new TaskCompletionSource<bool>();
@@ -69,9 +69,9 @@ internal sealed partial class ProxySession : ConnectionBase
                 string? hostname;
                 if (host.Contains(':'))
                 {
-                    string[] hp = host.Split(':');
-                    hostname = hp[0];
-                    ushort.TryParse(hp[1], out port);
+                    int colon = host.LastIndexOf(':');
+                    hostname = host[..colon].Trim('[', ']');
+                    ushort.TryParse(host[(colon + 1)..], out port);
                 }
                 else
                 {
@@ -93,7 +93,7 @@ internal sealed partial class ProxySession : ConnectionBase
             }
             else if (_config.Item1 == HandshakeReader.RelayMode.forward || _config.Item1 == HandshakeReader.RelayMode.encrypt)
             {
-                task_cts.SetCanceled();
+                task_cts.TrySetCanceled();
 
                 byte[]? httpResp = null;
                 if (request_line != null)

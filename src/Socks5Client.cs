@@ -76,6 +76,10 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
         while (!CancellationToken.IsCancellationRequested && startPos < 1)
         {
             var readCount = await stream.ReadAsync(buf, 0, 1, CancellationToken);
+            if (readCount == 0)
+            {
+                return (false, null, 0, 0);
+            }
             startPos += readCount;
         }
         var ver = buf[0];
@@ -88,6 +92,10 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
                     return (false, null, 0, ver);
                 }
                 var readCount = await stream.ReadAsync(buf, startPos, 8 - startPos, CancellationToken);
+                if (readCount == 0)
+                {
+                    return (false, null, 0, ver);
+                }
                 startPos += readCount;
             }
             if (CancellationToken.IsCancellationRequested)
@@ -167,7 +175,7 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
         {
             var readCount2 = await stream.ReadAsync(buf, startPos, 2 + fcount - startPos, CancellationToken);
             startPos += readCount2;
-            if (CancellationToken.IsCancellationRequested)
+            if (CancellationToken.IsCancellationRequested || readCount2 == 0)
             {
                 return (false, null, 0, ver);
             }
@@ -210,7 +218,7 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
             {
                 var readCount = await stream.ReadAsync(buf, startPos, requestStart + 4 - startPos, CancellationToken);
                 startPos += readCount;
-                if (CancellationToken.IsCancellationRequested)
+                if (CancellationToken.IsCancellationRequested || readCount == 0)
                 {
                     return (false, null, 0, ver);
                 }
@@ -227,7 +235,7 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
             if (addressType == 0x01)
             {
                 // IPv4
-                var readCount = await stream.ReadAsync(buf, startPos, 4, CancellationToken);
+                var readCount = await stream.ReadAtLeastAsync(buf.AsMemory(startPos, 4), 4, true, CancellationToken);
                 startPos += readCount;
                 host = string.Join('.', buf.Skip(requestStart + 4).Take(4));
             }
@@ -241,7 +249,7 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
             else if (addressType == 0x04)
             {
                 // IPv6
-                var readCount = await stream.ReadAsync(buf, startPos, 16, CancellationToken);
+                var readCount = await stream.ReadAtLeastAsync(buf.AsMemory(startPos, 16), 16, true, CancellationToken);
                 startPos += readCount;
                 var v6ip = new IPAddress(buf.Skip(requestStart + 4).Take(16).ToArray());
                 host = v6ip.ToString();
@@ -250,7 +258,7 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
             {
                 return (false, null, 0, ver);
             }
-            var portReadCount = await stream.ReadAsync(buf, startPos, 2, CancellationToken);
+            var portReadCount = await stream.ReadAtLeastAsync(buf.AsMemory(startPos, 2), 2, true, CancellationToken);
             startPos += portReadCount;
             var port = PacketParser.Utils.ByteConverter.ToUInt16(buf, startPos - 2);
             var retBytes = new byte[startPos - requestStart];
@@ -287,6 +295,10 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
         do
         {
             var readCount = await stream.ReadAsync(buffer, offset + readResult, 1, CancellationToken);
+            if (readCount == 0)
+            {
+                throw new EndOfStreamException();
+            }
             readResult += readCount;
             if (CancellationToken.IsCancellationRequested)
             {
@@ -308,6 +320,10 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
         while (readResult < length + 1)
         {
             var readCount = await stream.ReadAsync(buffer, offset + readResult, length + 1 - readResult, CancellationToken);
+            if (readCount == 0)
+            {
+                throw new EndOfStreamException();
+            }
             readResult += readCount;
             if (CancellationToken.IsCancellationRequested)
             {

@@ -16,7 +16,6 @@ internal sealed partial class StreamWrapper : ICipherTransform, IDisposable
         LeaveOpen = leaveOpen;
         this.config = config;
         Shared = shared;
-        Shared = true;
         int size = config.GetSettings().GetSize();
         BufferSize = ComputeBufferSize(size, leaveOpen);
         BlockSize = ComputeBlockSize(size, leaveOpen);
@@ -24,7 +23,7 @@ internal sealed partial class StreamWrapper : ICipherTransform, IDisposable
 
     public void Dispose()
     {
-        if (fileHandle?.innerStream is IDisposable disposable)
+        if (!LeaveOpen && fileHandle is { isOwned: true, innerStream: IDisposable disposable })
         {
             disposable.Dispose();
             fileHandle = null;

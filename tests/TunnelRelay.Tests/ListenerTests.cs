@@ -36,10 +36,15 @@ public class ListenerTests
             Assert.Equal(0, (await Net.ExchangeAsync(stream, request, request.Length))[1]);
             Assert.Equal("password", await Net.EchoedAsync(stream, "password"));
         }
-        using (var stream = await Net.ConnectAsync(port))
+        // A wrong version, or a client that stops sending part way, is let go.
+        foreach (byte[] unfinished in new[] { new byte[] { 6 }, new byte[0], new byte[] { 4, 1, high }, new byte[] { 4, 1, high, low, 127, 0, 0, 1, (byte)'u' }, new byte[] { 5, 1, 0 } })
         {
-            await stream.WriteAsync(new byte[] { 6 });
-            Assert.Equal(0, await stream.ReadAsync(new byte[8]).AsTask().WaitAsync(Net.Timeout));
+            using var stream = await Net.ConnectAsync(port);
+            await stream.WriteAsync(unfinished);
+            stream.Socket.Shutdown(System.Net.Sockets.SocketShutdown.Send);
+            while (await stream.ReadAsync(new byte[8]).AsTask().WaitAsync(Net.Timeout) > 0)
+            {
+            }
         }
     }
 
@@ -74,7 +79,7 @@ public class ListenerTests
         }
         using (var stream = await Net.ConnectAsync(port))
         {
-            string request = "GET /page HTTP/1.1\r\nHost: example.test\r\n\r\n";
+            string request = "POST /page HTTP/1.1\r\nHost: example.test\r\nContent-Length: 4\r\n\r\nbody";
             Assert.Equal(request, await Net.EchoedAsync(stream, request));
         }
     }
@@ -89,8 +94,7 @@ public class ListenerTests
 
         using (var stream = await Net.ConnectAsync(port))
         {
-            Assert.Equal("hi", Encoding.ASCII.GetString(await Net.ExchangeAsync(stream, Encoding.ASCII.GetBytes($"IP 10.1.2.3 127.0.0.1 4000 {echo.Port()}\n"), 2)));
-            Assert.Equal("relayed", await Net.EchoedAsync(stream, "relayed"));
+            Assert.Equal("hirelayed", Encoding.ASCII.GetString(await Net.ExchangeAsync(stream, Encoding.ASCII.GetBytes($"IP 10.1.2.3 127.0.0.1 4000 {echo.Port()}\nrelayed"), 9)));
         }
         foreach (string line in new[] { $"TCP 10.1.2.3 127.0.0.1 4000 {echo.Port()}\n", "not a line\n" })
         {

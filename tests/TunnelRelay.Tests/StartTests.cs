@@ -110,7 +110,7 @@ public class StartTests
         ushort port = Net.FreePort();
         var host = new HttpListenerHost(port);
         using var stop = new CancellationTokenSource();
-        _ = host.StartAsync(stop.Token);
+        Task serving = host.StartAsync(stop.Token);
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         byte[] certificate = await http.GetByteArrayAsync($"http://127.0.0.1:{port}/ca.cer");
         Assert.Equal(ResourceLocator.GetCurrent().GetCertificateBytes(), certificate);
@@ -120,6 +120,7 @@ public class StartTests
         Assert.Equal(HttpStatusCode.Redirect, other.StatusCode);
         Assert.EndsWith("/ca.cer", other.Headers.Location.ToString());
         stop.Cancel();
+        await serving.WaitAsync(Net.Timeout);
     }
 
     [Fact]
