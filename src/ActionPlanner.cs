@@ -1,10 +1,103 @@
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
+using SharedUtils;
 
 internal sealed partial class ActionPlanner
 {
+    private readonly List<Regex> patterns;
+    private readonly BloomFilter bloomFilter;
+    private readonly CancellationToken cancellationToken;
+    private readonly PopularityList<(IPAddress k0, string k1), List<DateTime>> popularity;
+    private readonly ConcurrentDictionary<(IPAddress k0, string k1), bool> recentlyLogged;
+    private readonly bool dryRun;
+    private (int, TimeSpan) rateLimit;
+
+    private ActionPlanner()
+    {
+        patterns = new List<Regex>();
+        recentlyLogged = new ConcurrentDictionary<(IPAddress k0, string k1), bool>();
+        // Tracks at most 10000 client and host pairs. Entries that lose popularity raise
+        // PopularityLost, which is handled by aeo.
+        popularity = new PopularityList<(IPAddress k0, string k1), List<DateTime>>(10000);
+        popularity.PopularityLost += aeo;
+    }
+
+    internal ActionPlanner(IEnumerable<Regex> regexes, ICollection<string> hosts, bool isDryRun, CancellationToken token) : this()
+    {
+        cancellationToken = token;
+        if (regexes != null)
+        {
+            foreach (Regex pattern in regexes)
+            {
+                patterns.Add(pattern);
+            }
+        }
+        bloomFilter = new BloomFilter(hosts);
+        dryRun = isDryRun;
+    }
+
+    private sealed class ClientRecord
+    {
+        public string host;
+        public bool isResolved;
+        public ClientRecord()
+        {
+        }
+    }
+
+    private static async Task ReportRateLimitAsync(IPAddress address, string host, TimeSpan duration)
+    {
+        await LogRateLimitAsync(address, host, (int)duration.TotalSeconds);
+    }
+
+    internal async Task ThrottleAsync(IPAddress address, string host)
+    {
+        // An empty host, or a limit count of zero or less, turns throttling off entirely.
+        if (string.IsNullOrEmpty(host) || bwf.Item1 <= 0)
+        {
+            return;
+        }
+        (IPAddress, string) key = (address, host);
+        DateTime first;
+        int count;
+        // The popularity list is shared between concurrent requests, so lookup, append and insert
+        // happen under one lock.
+        lock (popularity)
+        {
+            if (aeo(key, out List<DateTime> timestamps))
+            {
+                timestamps.Add(DateTime.UtcNow);
+                count = timestamps.Count;
+                first = timestamps.First();
+            }
+            else
+            {
+                first = DateTime.UtcNow;
+                popularity.Add(key, new List<DateTime> { first });
+                count = 1;
+            }
+        }
+        // Logs only once the count reaches the limit. TryAdd makes each pair report at most once
+        // while its entry remains in recentlyLogged.
+        if (count < bwf.Item1 || !recentlyLogged.TryAdd(key, true))
+        {
+            return;
+        }
+        (int, TimeSpan) limit = bwf;
+        // The reported duration is the time left in the window measured from the first request.
+        // For example, with a 60 s window and the first request 45 s ago, this gives 15 s.
+        await ReportRateLimitAsync(address, host, limit.Item2.Subtract(DateTime.UtcNow.Subtract(first)));
+    }
+
+    private static async Task LogRateLimitAsync(IPAddress address, string name, int port)
+    {
+        await Logger.LogAsync(Strings.bnw(-357258277) + address?.ToString() + Strings.bnw(-357258259) + name + Strings.bnw(-357258256) + port.ToString() + Strings.bnw(-357258348), Logger.EventLogEntryType.Information, false);
+    }
+
     /// <summary>
     /// The (count, window) limit; a count of zero or less turns throttling off.
     /// </summary>

@@ -1,8 +1,49 @@
 using System.Net;
 using System.Text;
 
-internal sealed partial class AsyncLogger
+internal sealed partial class AsyncLogger : IDisposable
 {
+    private readonly ConcurrentLogWriter logWriter;
+
+    internal AsyncLogger(string path, bool writeHeader = false, char separator = '\t')
+    {
+        logWriter = new ConcurrentLogWriter(path, separator);
+        if (writeHeader)
+        {
+            // Writes the header row synchronously during construction, so it lands before any
+            // entry logged afterwards. The first header, "Timestamp", is skipped.
+            logWriter.LogAsync(Headers.AsSpan(1).ToArray()).Wait();
+        }
+    }
+
+    public static readonly string[] Headers = new string[] { "Timestamp", "Client Address", "Client Port", "Server Address", "Server Port", "Protocol", "Info" };
+    public void Dispose()
+    {
+        // Failures while disposing the writer are swallowed, so Dispose never throws.
+        try
+        {
+            logWriter.Dispose();
+        }
+        catch
+        {
+        }
+    }
+
+    internal async Task FlushAsync()
+    {
+        await ((TextWriter)logWriter).FlushAsync();
+    }
+
+    internal async Task LogAsync(IPEndPoint sourceEndPoint, IPEndPoint sourceProxyEndPoint, IPEndPoint destinationEndPoint, IPEndPoint destinationProxyEndPoint, string eventName, string protocol, IPEndPoint relayEndPoint, IPEndPoint relayProxyEndPoint, string detail)
+    {
+        // A null detail becomes empty so that the column count stays fixed.
+        if (detail == null)
+        {
+            detail = string.Empty;
+        }
+        await logWriter.LogAsync(new string[] { adn(sourceEndPoint, sourceProxyEndPoint), adn(destinationEndPoint, destinationProxyEndPoint), eventName, protocol?.ToLower(), adn(relayEndPoint, relayProxyEndPoint), detail });
+    }
+
     /// <summary>
     /// One column: the endpoint, with the proxy endpoint after it when one is given; empty for a
     /// null endpoint.

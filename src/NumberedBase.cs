@@ -10,3 +10,30 @@ internal abstract class NumberedBase
         this.number = number;
     }
 }
+
+internal sealed class FloatPacket : NumberedBase
+{
+    private float value;
+    public FloatPacket() : base(19)
+    {
+    }
+}
+internal sealed class IntegerPacket : NumberedBase
+{
+    private int value;
+    public IntegerPacket() : base(20)
+    {
+    }
+
+    public IntegerPacket(int number) : this()
+    {
+        value = number;
+    }
+}
+internal sealed class ShortPacket : NumberedBase
+{
+    private ushort value;
+    public ShortPacket() : base(14)
+    {
+    }
+}

@@ -1,12 +1,3 @@
-#nullable disable
-/// <summary>
-/// Yields one byte per call.
-/// </summary>
-internal abstract class ByteSource
-{
-    public abstract byte NextByte();
-}
-
 [Skip]
 internal struct Ticket
 {

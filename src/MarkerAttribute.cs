@@ -1,0 +1,7 @@
+[MarkerAttribute]
+internal sealed class MarkerAttribute : Attribute
+{
+    public MarkerAttribute()
+    {
+    }
+}

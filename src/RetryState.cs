@@ -1,0 +1,9 @@
+internal sealed class RetryState
+{
+    private int attempts;
+    private bool succeeded;
+
+    public RetryState()
+    {
+    }
+}
