@@ -21,9 +21,9 @@ internal sealed partial class ActionPlanner
         patterns = new List<Regex>();
         recentlyLogged = new ConcurrentDictionary<(IPAddress k0, string k1), bool>();
         // Tracks at most 10000 client and host pairs. Entries that lose popularity raise
-        // PopularityLost, which is handled by aeo.
+        // PopularityLost, which is handled by OnPopularityLost.
         popularity = new PopularityList<(IPAddress k0, string k1), List<DateTime>>(10000);
-        popularity.PopularityLost += aeo;
+        popularity.PopularityLost += OnPopularityLost;
     }
 
     internal ActionPlanner(IEnumerable<Regex> regexes, ICollection<string> hosts, bool isDryRun, CancellationToken token) : this()
@@ -57,7 +57,7 @@ internal sealed partial class ActionPlanner
     internal async Task ThrottleAsync(IPAddress address, string host)
     {
         // An empty host, or a limit count of zero or less, turns throttling off entirely.
-        if (string.IsNullOrEmpty(host) || bwf.Item1 <= 0)
+        if (string.IsNullOrEmpty(host) || RateLimit.Item1 <= 0)
         {
             return;
         }
@@ -68,7 +68,7 @@ internal sealed partial class ActionPlanner
         // happen under one lock.
         lock (popularity)
         {
-            if (aeo(key, out List<DateTime> timestamps))
+            if (TryGetTimestamps(key, out List<DateTime> timestamps))
             {
                 timestamps.Add(DateTime.UtcNow);
                 count = timestamps.Count;
@@ -83,11 +83,11 @@ internal sealed partial class ActionPlanner
         }
         // Logs only once the count reaches the limit. TryAdd makes each pair report at most once
         // while its entry remains in recentlyLogged.
-        if (count < bwf.Item1 || !recentlyLogged.TryAdd(key, true))
+        if (count < RateLimit.Item1 || !recentlyLogged.TryAdd(key, true))
         {
             return;
         }
-        (int, TimeSpan) limit = bwf;
+        (int, TimeSpan) limit = RateLimit;
         // The reported duration is the time left in the window measured from the first request.
         // For example, with a 60 s window and the first request 45 s ago, this gives 15 s.
         await ReportRateLimitAsync(address, host, limit.Item2.Subtract(DateTime.UtcNow.Subtract(first)));
@@ -101,7 +101,7 @@ internal sealed partial class ActionPlanner
     /// <summary>
     /// The (count, window) limit; a count of zero or less turns throttling off.
     /// </summary>
-    internal (int, TimeSpan) bwf
+    internal (int, TimeSpan) RateLimit
     {
         get => rateLimit;
         set => rateLimit = value;
@@ -110,7 +110,7 @@ internal sealed partial class ActionPlanner
     /// <summary>
     /// Looks a client and host pair up, which counts as a use.
     /// </summary>
-    private bool aeo((IPAddress k0, string k1) key, out List<DateTime> value)
+    private bool TryGetTimestamps((IPAddress k0, string k1) key, out List<DateTime> value)
     {
         return popularity.TryGetValue(key, out value);
     }
@@ -118,7 +118,7 @@ internal sealed partial class ActionPlanner
     /// <summary>
     /// A pair dropped from the popularity list may be reported again.
     /// </summary>
-    private void aeo((IPAddress k0, string k1) key, List<DateTime> value)
+    private void OnPopularityLost((IPAddress k0, string k1) key, List<DateTime> value)
     {
         recentlyLogged.TryRemove(key, out _);
     }

@@ -41,14 +41,14 @@ internal sealed partial class AsyncLogger : IDisposable
         {
             detail = string.Empty;
         }
-        await logWriter.LogAsync(new string[] { adn(sourceEndPoint, sourceProxyEndPoint), adn(destinationEndPoint, destinationProxyEndPoint), eventName, protocol?.ToLower(), adn(relayEndPoint, relayProxyEndPoint), detail });
+        await logWriter.LogAsync(new string[] { FormatEndPoints(sourceEndPoint, sourceProxyEndPoint), FormatEndPoints(destinationEndPoint, destinationProxyEndPoint), eventName, protocol?.ToLower(), FormatEndPoints(relayEndPoint, relayProxyEndPoint), detail });
     }
 
     /// <summary>
     /// One column: the endpoint, with the proxy endpoint after it when one is given; empty for a
     /// null endpoint.
     /// </summary>
-    private static string adn(IPEndPoint endPoint, IPEndPoint proxyEndPoint)
+    private static string FormatEndPoints(IPEndPoint endPoint, IPEndPoint proxyEndPoint)
     {
         if (endPoint == null)
         {

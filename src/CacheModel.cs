@@ -10,7 +10,7 @@ internal sealed class CacheModel
         this.path = path;
     }
 
-    internal Task<CacheItem> blu(Guid sessionId)
+    internal Task<CacheItem> GetItemAsync(Guid sessionId)
     {
         long size = path != null && File.Exists(path) ? new FileInfo(path).Length : 0;
         return Task.FromResult(new CacheItem { SessionId = sessionId, Size = size, Time = DateTime.UtcNow });

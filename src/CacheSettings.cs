@@ -23,7 +23,7 @@ internal sealed partial class CacheSettings
     /// <summary>
     /// The one instance.
     /// </summary>
-    internal static CacheSettings ayh()
+    internal static CacheSettings GetInstance()
     {
         return LazyInitializer.EnsureInitialized(ref instance, () => new CacheSettings());
     }
@@ -31,7 +31,7 @@ internal sealed partial class CacheSettings
     /// <summary>
     /// Keeps the newest item of each session.
     /// </summary>
-    internal void ayh(CacheModel.CacheItem item)
+    internal void Add(CacheModel.CacheItem item)
     {
         lock (dbLock)
         {
@@ -43,7 +43,7 @@ internal sealed partial class CacheSettings
     /// <summary>
     /// The share of maxWalSize that the kept items' sizes add up to.
     /// </summary>
-    internal double caw()
+    internal double GetUsage()
     {
         lock (dbLock)
         {

@@ -5,7 +5,7 @@ using System.Threading.Channels;
 
 /// <summary>
 /// A pcap writer on a stream: the classic pcap file header (link type raw IP), then each packet handed
-/// to it, in order, until agg() or the token ends it or the stream fails.
+/// to it, in order, until StopAsync() or the token ends it or the stream fails.
 /// </summary>
 internal sealed class ConnectionKey
 {
@@ -25,7 +25,7 @@ internal sealed class ConnectionKey
     /// <summary>
     /// Runs the writer; the task ends once it has stopped and closed the stream.
     /// </summary>
-    public Task bxj()
+    public Task StartAsync()
     {
         return running ??= RunAsync();
     }
@@ -33,7 +33,7 @@ internal sealed class ConnectionKey
     /// <summary>
     /// Ends the writer, after the packets handed to it so far, and closes the stream.
     /// </summary>
-    public async Task agg()
+    public async Task StopAsync()
     {
         records.Writer.TryComplete();
         if (running != null)

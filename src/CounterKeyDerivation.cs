@@ -29,12 +29,12 @@ internal sealed partial class CounterKeyDerivation : DeriveBytes
         password = (byte[])passwordBytes.Clone();
         salt = (byte[])saltBytes.Clone();
         iterations = iterationCount;
-        blockBuffer = new byte[cipher.rf()];
+        blockBuffer = new byte[cipher.GetOutputSize()];
     }
 
     public override byte[] GetBytes(int length)
     {
-        int blockSize = cipher.rf();
+        int blockSize = cipher.GetOutputSize();
         // Rounds up to whole blocks. For example, with a block size of 20 and a length of 50, this
         // gives 3 blocks and a 60-byte buffer that is later cut back to 50.
         int blockCount = (length + blockSize - 1) / blockSize;
@@ -43,7 +43,7 @@ internal sealed partial class CounterKeyDerivation : DeriveBytes
         int offset = 0;
         // The password is loaded into the cipher once per call, before any block is produced, so
         // every block in the loop is derived from the same keyed state.
-        cipher.rf(password);
+        cipher.SetKey(password);
         for (int block = 1; block <= blockCount; block++)
         {
             // Increments a 4-byte big-endian block counter, carrying into the next byte while the
@@ -52,7 +52,7 @@ internal sealed partial class CounterKeyDerivation : DeriveBytes
             for (int index = 3; ++counter[index] == 0; index--)
             {
             }
-            acy(salt, iterations, counter, result, offset);
+            DeriveBlock(salt, iterations, counter, result, offset);
             offset += blockSize;
         }
         // Only trims when the requested length is not a multiple of the block size. Otherwise the
@@ -77,7 +77,7 @@ internal sealed partial class CounterKeyDerivation : DeriveBytes
     /// The PBKDF2 block function F: U1 is the MAC of salt and counter, each further U the MAC of
     /// the one before, all XORed together into result at offset.
     /// </summary>
-    private void acy(byte[] saltBytes, int iterationCount, byte[] counter, byte[] result, int offset)
+    private void DeriveBlock(byte[] saltBytes, int iterationCount, byte[] counter, byte[] result, int offset)
     {
         byte[] block = cipher.Compute(saltBytes, counter);
         Buffer.BlockCopy(block, 0, blockBuffer, 0, blockBuffer.Length);
@@ -103,12 +103,12 @@ internal sealed class BlockCipherBuffers
     /// <summary>
     /// The output size in bytes.
     /// </summary>
-    internal int rf()
+    internal int GetOutputSize()
     {
         return mac.HashSize / 8;
     }
 
-    internal void rf(byte[] key)
+    internal void SetKey(byte[] key)
     {
         mac.Key = key;
     }

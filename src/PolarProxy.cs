@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 internal sealed partial class TunnelRelay
 {
     #region parameters
-    static int bedtime = 60;
+    static int statusIntervalSeconds = 60;
 
     internal enum CommandOption
     {
@@ -82,7 +82,7 @@ internal sealed partial class TunnelRelay
         {
             try
             {
-                await this.RelayContext.Relay.agg();
+                await this.RelayContext.Relay.StopAsync();
             }
             catch
             {
@@ -99,7 +99,7 @@ internal sealed partial class TunnelRelay
             {
                 foreach (var session in this.RelayContext.Sessions.Keys)
                 {
-                    await session.agg();
+                    await session.StopAsync();
                 }
             }
             catch
@@ -121,10 +121,10 @@ internal sealed partial class TunnelRelay
             // task has completed, so Result does not block.
             if (this.Broadcaster.RelayContext.ReadyTask != null && this.Broadcaster.RelayContext.ReadyTask.IsCompleted && this.RandomSource.NextDouble() < 0.2)
             {
-                var model = await this.Broadcaster.RelayContext.ReadyTask.Result.blu(this.Broadcaster.RelayContext.SessionId);
-                CacheSettings.ayh().ayh(model);
+                var model = await this.Broadcaster.RelayContext.ReadyTask.Result.GetItemAsync(this.Broadcaster.RelayContext.SessionId);
+                CacheSettings.GetInstance().Add(model);
             }
-            usage = CacheSettings.ayh().caw();
+            usage = CacheSettings.GetInstance().GetUsage();
             message = usage.ToString(Strings.bnw(-357265513)) + Strings.bnw(-357265508);
             // Usage of 1.0 or more is logged as an error, above 0.75 as a warning, and anything
             // lower as information.
@@ -189,7 +189,7 @@ internal sealed partial class TunnelRelay
 
                     {
                         var session = new ConnectionKey(this.Cancellation.Token, stream, true);
-                        var task = session.bxj();
+                        var task = session.StartAsync();
                         this.Sessions.TryAdd(session, task);
                         // Awaiting here allows only one outgoing session at a time; a new
                         // connection is tried only after this one ends.
@@ -221,7 +221,7 @@ internal sealed partial class TunnelRelay
                     {
                         var cancelState = new AcceptCancelState();
                         cancelState.StopSignal = new TaskCompletionSource<bool>();
-                        var registration = this.Cancellation.Token.Register(cancelState.mz);
+                        var registration = this.Cancellation.Token.Register(cancelState.Stop);
                         try
                         {
                             // The accept is raced against the stop signal so cancellation can end
@@ -232,7 +232,7 @@ internal sealed partial class TunnelRelay
                                 var client = accepted.Result;
                                 await Logger.LogAsync(Strings.bnw(-357265880) + client.Client.RemoteEndPoint.ToString(), Logger.EventLogEntryType.Information, false);
                                 var session = new ConnectionKey(this.Cancellation.Token, client.GetStream(), true);
-                                var task = session.bxj();
+                                var task = session.StartAsync();
                                 // The session task is stored without being awaited, so many
                                 // incoming sessions can run at once while the loop returns to
                                 // accepting.

@@ -17,7 +17,7 @@ internal sealed partial class TunnelRelay
 
     private sealed partial class AcceptCancelState
     {
-        public void mz()
+        public void Stop()
         {
             StopSignal.TrySetResult(true);
         }
@@ -139,7 +139,7 @@ internal sealed partial class TunnelRelay
         context.ReadyTask = Task.FromResult(new CacheModel(pcapFile));
         var broadcaster = new BroadcastState { Primary = flowFile == null ? null : new AsyncLogger(flowFile, true), RelayContext = context };
         var planner = new ActionPlanner(null, null, false, token);
-        Task recording = context.Relay?.bxj() ?? Task.CompletedTask;
+        Task recording = context.Relay?.StartAsync() ?? Task.CompletedTask;
         foreach (ConnectionBase listener in listeners)
         {
             listener._config = config;
@@ -160,7 +160,7 @@ internal sealed partial class TunnelRelay
             _ = LogFailureAsync(certificateServer.StartAsync(token));
         }
         var reporter = new StatusReporter { RandomSource = new Random(), Broadcaster = broadcaster };
-        _ = PeriodicInvoker(TimeSpan.FromSeconds(bedtime), token, reporter.Report);
+        _ = PeriodicInvoker(TimeSpan.FromSeconds(statusIntervalSeconds), token, reporter.Report);
 
         try
         {

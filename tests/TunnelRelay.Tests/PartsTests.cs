@@ -47,9 +47,9 @@ public class PartsTests
         Console.SetOut(output);
         try
         {
-            planner.bwf = (0, TimeSpan.FromMinutes(1));
+            planner.RateLimit = (0, TimeSpan.FromMinutes(1));
             await planner.ThrottleAsync(IPAddress.Loopback, "off.test");
-            planner.bwf = (2, TimeSpan.FromMinutes(1));
+            planner.RateLimit = (2, TimeSpan.FromMinutes(1));
             await planner.ThrottleAsync(IPAddress.Loopback, "off.test");
             Assert.DoesNotContain("off.test", output.ToString());
             await planner.ThrottleAsync(IPAddress.Loopback, "one.test");

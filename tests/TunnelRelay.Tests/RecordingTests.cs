@@ -14,7 +14,7 @@ public class RecordingTests
         using var stop = new CancellationTokenSource();
         var recorded = new MemoryStream();
         var pcap = new ConnectionKey(stop.Token, recorded, false);
-        _ = pcap.bxj();
+        _ = pcap.StartAsync();
         ushort port = Net.FreePort();
         using var socks = Net.Start(new Socks5Client(stop.Token, IPAddress.Loopback, port, new Dictionary<ushort, ushort>()), pcap);
         IPEndPoint client;
@@ -24,7 +24,7 @@ public class RecordingTests
             await Net.Socks5Async(stream, echo.Port());
             Assert.Equal("ping", await Net.EchoedAsync(stream, "ping"));
         }
-        await pcap.agg();
+        await pcap.StopAsync();
         var server = new IPEndPoint(IPAddress.Loopback, echo.Port());
         Assert.Equal(new[] { (client, server, "ping"), (server, client, "ping") }, Net.ReadPcap(recorded.ToArray()));
     }
@@ -34,13 +34,13 @@ public class RecordingTests
     {
         var recorded = new MemoryStream();
         var pcap = new ConnectionKey(default, recorded, true);
-        Task running = pcap.bxj();
+        Task running = pcap.StartAsync();
         var mapped = new IPEndPoint(IPAddress.Parse("::ffff:10.0.0.1"), 1000);
         var v4 = new IPEndPoint(IPAddress.Parse("10.0.0.2"), 2000);
         var v6 = new IPEndPoint(IPAddress.Parse("2001:db8::1"), 3000);
         pcap.Add(ConnectionKey.Packet(mapped, v4, 1, 1, Encoding.ASCII.GetBytes("four")));
         pcap.Add(ConnectionKey.Packet(v4, v6, 1, 1, Encoding.ASCII.GetBytes("six")));
-        await pcap.agg();
+        await pcap.StopAsync();
         pcap.Add(ConnectionKey.Packet(v4, v4, 1, 1, Encoding.ASCII.GetBytes("late")));
         await running;
         var packets = Net.ReadPcap(recorded.ToArray());
@@ -69,7 +69,7 @@ public class RecordingTests
         using var stop = new CancellationTokenSource();
         var recorded = new MemoryStream();
         var pcap = new ConnectionKey(stop.Token, recorded, false);
-        _ = pcap.bxj();
+        _ = pcap.StartAsync();
         ushort port = Net.FreePort();
         using var socks = Net.Start(new Socks5Client(stop.Token, IPAddress.Loopback, port, new Dictionary<ushort, ushort>()), pcap, true);
         using X509Certificate2 authority = X509CertificateLoader.LoadCertificate(ResourceLocator.GetCurrent().GetCertificateBytes());
@@ -87,7 +87,7 @@ public class RecordingTests
             await tls.AuthenticateAsClientAsync("localhost").WaitAsync(Net.Timeout);
             Assert.Equal("secret", await Net.EchoedAsync(tls, "secret"));
         }
-        await pcap.agg();
+        await pcap.StopAsync();
         tlsServer.Stop();
         Assert.Equal(new[] { "secret", "secret" }, Net.ReadPcap(recorded.ToArray()).Select(packet => packet.Payload));
     }

@@ -129,12 +129,12 @@ public class StartTests
         string path = Path.GetTempFileName();
         var model = new CacheModel(path);
         var session = Guid.NewGuid();
-        double before = CacheSettings.ayh().caw();
+        double before = CacheSettings.GetInstance().GetUsage();
         File.WriteAllBytes(path, new byte[1000]);
-        CacheSettings.ayh().ayh(await model.blu(session));
+        CacheSettings.GetInstance().Add(await model.GetItemAsync(session));
         File.WriteAllBytes(path, new byte[3000]);
-        CacheSettings.ayh().ayh(await model.blu(session));
+        CacheSettings.GetInstance().Add(await model.GetItemAsync(session));
         File.Delete(path);
-        Assert.Equal(3000 / 10737418240.0, CacheSettings.ayh().caw() - before, 12);
+        Assert.Equal(3000 / 10737418240.0, CacheSettings.GetInstance().GetUsage() - before, 12);
     }
 }
