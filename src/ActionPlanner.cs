@@ -11,18 +11,18 @@ internal sealed partial class ActionPlanner
     private readonly List<Regex> patterns;
     private readonly BloomFilter bloomFilter;
     private readonly CancellationToken cancellationToken;
-    private readonly PopularityList<(IPAddress k0, string k1), List<DateTime>> popularity;
-    private readonly ConcurrentDictionary<(IPAddress k0, string k1), bool> recentlyLogged;
+    private readonly PopularityList<(IPAddress address, string host), List<DateTime>> popularity;
+    private readonly ConcurrentDictionary<(IPAddress address, string host), bool> recentlyLogged;
     private readonly bool dryRun;
     private (int, TimeSpan) rateLimit;
 
     private ActionPlanner()
     {
         patterns = new List<Regex>();
-        recentlyLogged = new ConcurrentDictionary<(IPAddress k0, string k1), bool>();
+        recentlyLogged = new ConcurrentDictionary<(IPAddress address, string host), bool>();
         // Tracks at most 10000 client and host pairs. Entries that lose popularity raise
         // PopularityLost, which is handled by OnPopularityLost.
-        popularity = new PopularityList<(IPAddress k0, string k1), List<DateTime>>(10000);
+        popularity = new PopularityList<(IPAddress address, string host), List<DateTime>>(10000);
         popularity.PopularityLost += OnPopularityLost;
     }
 
@@ -93,9 +93,9 @@ internal sealed partial class ActionPlanner
         await ReportRateLimitAsync(address, host, limit.Item2.Subtract(DateTime.UtcNow.Subtract(first)));
     }
 
-    private static async Task LogRateLimitAsync(IPAddress address, string name, int port)
+    private static async Task LogRateLimitAsync(IPAddress address, string host, int seconds)
     {
-        await Logger.LogAsync(Strings.bnw(-357258277) + address?.ToString() + Strings.bnw(-357258259) + name + Strings.bnw(-357258256) + port.ToString() + Strings.bnw(-357258348), Logger.EventLogEntryType.Information, false);
+        await Logger.LogAsync(Strings.bnw(-357258277) + address?.ToString() + Strings.bnw(-357258259) + host + Strings.bnw(-357258256) + seconds.ToString() + Strings.bnw(-357258348), Logger.EventLogEntryType.Information, false);
     }
 
     /// <summary>
@@ -110,7 +110,7 @@ internal sealed partial class ActionPlanner
     /// <summary>
     /// Looks a client and host pair up, which counts as a use.
     /// </summary>
-    private bool TryGetTimestamps((IPAddress k0, string k1) key, out List<DateTime> value)
+    private bool TryGetTimestamps((IPAddress address, string host) key, out List<DateTime> value)
     {
         return popularity.TryGetValue(key, out value);
     }
@@ -118,7 +118,7 @@ internal sealed partial class ActionPlanner
     /// <summary>
     /// A pair dropped from the popularity list may be reported again.
     /// </summary>
-    private void OnPopularityLost((IPAddress k0, string k1) key, List<DateTime> value)
+    private void OnPopularityLost((IPAddress address, string host) key, List<DateTime> value)
     {
         recentlyLogged.TryRemove(key, out _);
     }

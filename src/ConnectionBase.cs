@@ -48,8 +48,8 @@ internal abstract class ConnectionBase : IPacketProcessor, IDisposable
         return Logger.LogAsync(message, type, flag);
     }
 
-    protected abstract Task HandleClientAsync(TcpClient client, ConnectionKey target, ConcurrentDictionary<ConnectionKey, Task> activeTasks,
-        AsyncLogger options, ActionPlanner planner, bool isSecure, bool isRelay, bool keepAlive, ushort localPort, ushort remotePort);
+    protected abstract Task HandleClientAsync(TcpClient client, ConnectionKey pcap, ConcurrentDictionary<ConnectionKey, Task> sessions,
+        AsyncLogger flowLog, ActionPlanner planner, bool decrypt, bool isRelay, bool keepAlive, ushort localPort, ushort remotePort);
 
     public async Task StartAsync(ConnectionKey pcap, ConcurrentDictionary<ConnectionKey, Task> sessions, AsyncLogger flowLog, ActionPlanner planner, bool decrypt)
     {

@@ -4,14 +4,14 @@ using SharedUtils;
 internal sealed class HttpListenerHost
 {
     private readonly HttpListener listener;
-    private readonly byte[] defaultPageResponse;
+    private readonly byte[] certificateBytes;
 
     internal HttpListenerHost(ushort port)
     {
         listener = new HttpListener();
         listener.Prefixes.Add(@"http://*:" + port.ToString() + "/");
 
-        defaultPageResponse = ResourceLocator.GetCurrent().GetCertificateBytes();
+        certificateBytes = ResourceLocator.GetCurrent().GetCertificateBytes();
         listener.Start();
     }
 
@@ -60,7 +60,7 @@ internal sealed class HttpListenerHost
                                 requestContext.Response.AddHeader("Content-Disposition", "attachement");
                             }
 
-                            await requestContext.Response.OutputStream.WriteAsync(defaultPageResponse, cancellationToken);
+                            await requestContext.Response.OutputStream.WriteAsync(certificateBytes, cancellationToken);
                             await requestContext.Response.OutputStream.FlushAsync(cancellationToken);
 
                             if (!cancellationToken.IsCancellationRequested)

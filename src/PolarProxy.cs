@@ -248,9 +248,9 @@ internal sealed partial class TunnelRelay
                     }
                 }
             }
-            catch (Exception b)
+            catch (Exception e)
             {
-                await Logger.LogAsync(Strings.bnw(-357265850) + b.GetType().ToString() + Strings.bnw(-357261644) + b.Message, Logger.EventLogEntryType.Warning, false);
+                await Logger.LogAsync(Strings.bnw(-357265850) + e.GetType().ToString() + Strings.bnw(-357261644) + e.Message, Logger.EventLogEntryType.Warning, false);
             }
             await Logger.LogAsync(Strings.bnw(-357265827) + this.LocalEndPoint.ToString(), Logger.EventLogEntryType.Information, false);
             // The listener is stopped only after the closing log line, once the loop has ended

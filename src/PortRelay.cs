@@ -16,9 +16,9 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 	#region Fields
 
 	/// <summary>
-	/// The bag with ports.
+	/// The map of ports.
 	/// </summary>
-	private readonly IDictionary<ushort, ushort> bag;
+	private readonly IDictionary<ushort, ushort> portMap;
 
 	#endregion
 
@@ -30,13 +30,13 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 	/// <param name="cancellationToken">The cancellation token.</param>
 	/// <param name="ipAddress">The IP address.</param>
 	/// <param name="port">The port.</param>
-	/// <param name="bag">The bag with ports.</param>
-	public PortRelay(CancellationToken cancellationToken, IPAddress ipAddress, ushort port, IDictionary<ushort, ushort> bag) :
+	/// <param name="portMap">The map of ports.</param>
+	public PortRelay(CancellationToken cancellationToken, IPAddress ipAddress, ushort port, IDictionary<ushort, ushort> portMap) :
 		base(cancellationToken, ipAddress, port)
 	{
 		// The map is held by reference, so entries added later by the caller still apply to new
 		// connections.
-		this.bag = bag;
+		this.portMap = portMap;
 	}
 
 	#endregion
@@ -47,17 +47,17 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 	/// Handles the client asynchronous.
 	/// </summary>
 	/// <param name="client">The client.</param>
-	/// <param name="target">The connection key.</param>
+	/// <param name="pcap">The pcap writer.</param>
 	/// <param name="activeTasks">The active tasks.</param>
-	/// <param name="options">The logger.</param>
+	/// <param name="flowLog">The flow log.</param>
 	/// <param name="planner">The action planner.</param>
 	/// <param name="isSecure">Whether the connection is secure.</param>
 	/// <param name="isRelay">Whether the connection is relayed.</param>
 	/// <param name="keepAlive">Whether the connection is kept alive.</param>
 	/// <param name="localPort">The local port.</param>
 	/// <param name="remotePort">The remote port.</param>
-	protected override async Task HandleClientAsync(TcpClient client, ConnectionKey target, ConcurrentDictionary<ConnectionKey, Task> activeTasks,
-		AsyncLogger options, ActionPlanner planner, bool isSecure, bool isRelay, bool keepAlive, ushort localPort, ushort remotePort)
+	protected override async Task HandleClientAsync(TcpClient client, ConnectionKey pcap, ConcurrentDictionary<ConnectionKey, Task> activeTasks,
+		AsyncLogger flowLog, ActionPlanner planner, bool isSecure, bool isRelay, bool keepAlive, ushort localPort, ushort remotePort)
 	{
 		using (NetworkStream networkStream = client.GetStream())
 		{
@@ -96,7 +96,7 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 				}
 				// Any line that fails to parse, including an empty one from cancellation or end of
 				// stream, falls to the invalid-address log.
-				if (HandleTCPParams(tcpParams, out string proto, out System.Net.IPAddress remotIPAddress, out System.Net.IPAddress ipAddress, out ushort tcpRemotePort, out ushort port))
+				if (HandleTCPParams(tcpParams, out string proto, out System.Net.IPAddress sourceAddress, out System.Net.IPAddress ipAddress, out ushort sourcePort, out ushort port))
 				{
 					// Only these two protocol names are relayed; comparison is exact and
 					// case-sensitive.
@@ -106,8 +106,8 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 						ushort mappedPort = port;
 						// Ports without an entry keep their own number; a mapped port is used for
 						// the handshake while the original port is still passed alongside it.
-						if (bag.ContainsKey(port)) mappedPort = bag[port];
-						HandshakeReader clientHandler = new HandshakeReader(client, target, activeTasks, options, planner, (false, isSecure),
+						if (portMap.ContainsKey(port)) mappedPort = portMap[port];
+						HandshakeReader clientHandler = new HandshakeReader(client, pcap, activeTasks, flowLog, planner, (false, isSecure),
 							isRelay, keepAlive, this.ipAddress, mappedPort, port, localPort, remotePort, null);
 						// The address comes from the first line, not from the socket, so the
 						// handshake targets what the client announced.

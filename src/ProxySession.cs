@@ -18,25 +18,25 @@ internal sealed partial class ProxySession : ConnectionBase
 
     private static readonly byte[] okResponse = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
    
-    protected override async Task HandleClientAsync(TcpClient client, ConnectionKey endpoint, ConcurrentDictionary<ConnectionKey, Task> activeConnections, AsyncLogger relayOptions, ActionPlanner sessionInfo, bool secureFlag, bool keepAlive, bool logTraffic, ushort localPort, ushort remotePort)
+    protected override async Task HandleClientAsync(TcpClient client, ConnectionKey pcap, ConcurrentDictionary<ConnectionKey, Task> activeConnections, AsyncLogger flowLog, ActionPlanner planner, bool secureFlag, bool isRelay, bool keepAlive, ushort localPort, ushort remotePort)
     {
         using var stream = client.GetStream();
-        using var ProxyReader = new StreamReader(new UnbufferedReadStream(stream));
+        using var streamReader = new StreamReader(new UnbufferedReadStream(stream));
         string? request_line = string.Empty;
         var headers = new List<string>();
-        var task_cts = new TaskCompletionSource<bool>();
+        var taskCompletionSource = new TaskCompletionSource<bool>();
 
-        var request_cts = CancellationToken.Register(() => task_cts.SetCanceled());
+        var cancellationTokenRegistration = CancellationToken.Register(() => taskCompletionSource.SetCanceled());
         try
         {
-            var readTask = ProxyReader.ReadLineAsync();
-            if (await Task.WhenAny(readTask, task_cts.Task) == readTask)
+            var readTask = streamReader.ReadLineAsync();
+            if (await Task.WhenAny(readTask, taskCompletionSource.Task) == readTask)
             {
                 request_line = readTask.Result;
                 while (!CancellationToken.IsCancellationRequested)
                 {
-                    readTask = ProxyReader.ReadLineAsync();
-                    if (await Task.WhenAny(readTask, task_cts.Task) != readTask)
+                    readTask = streamReader.ReadLineAsync();
+                    if (await Task.WhenAny(readTask, taskCompletionSource.Task) != readTask)
                     {
                         break;
                     }
@@ -52,7 +52,7 @@ internal sealed partial class ProxySession : ConnectionBase
         }
         finally
         {
-            request_cts.Dispose();
+            cancellationTokenRegistration.Dispose();
         }
 
         if (TryParseMethod(request_line, out HttpPacket.RequestMethods method))
@@ -86,23 +86,23 @@ internal sealed partial class ProxySession : ConnectionBase
                 }
                 await WriteBanner(stream);
 
-                using var tunnel = new HandshakeReader(client, endpoint, activeConnections, relayOptions, sessionInfo, (false, secureFlag), keepAlive, logTraffic, ipAddress, mappedPort, port, localPort, remotePort, null);
+                using var tunnel = new HandshakeReader(client, pcap, activeConnections, flowLog, planner, (false, secureFlag), isRelay, keepAlive, ipAddress, mappedPort, port, localPort, remotePort, null);
                 tunnel.SetRemoteHost(hostname);
                 tunnel.Config = _config;
                 await tunnel.RunAsync(CancellationToken);
             }
             else if (_config.Item1 == HandshakeReader.RelayMode.forward || _config.Item1 == HandshakeReader.RelayMode.encrypt)
             {
-                task_cts.TrySetCanceled();
+                taskCompletionSource.TrySetCanceled();
 
-                byte[]? httpResp = null;
+                byte[]? requestBytes = null;
                 if (request_line != null)
                 {
                     var lines = new List<string> { request_line };
                     lines.AddRange(headers);
                     lines.Add("\r\n");
                     string req = string.Join("\r\n", lines);
-                    httpResp = Encoding.ASCII.GetBytes(req);
+                    requestBytes = Encoding.ASCII.GetBytes(req);
                 }
 
                 var port = _config.Item3;
@@ -110,7 +110,7 @@ internal sealed partial class ProxySession : ConnectionBase
                 {
                     port = portmap[_config.Item3];
                 }
-                using var tunnel = new HandshakeReader(client, endpoint, activeConnections, relayOptions, sessionInfo, (false, secureFlag), keepAlive, logTraffic, ipAddress, port, _config.Item3, localPort, remotePort, httpResp);
+                using var tunnel = new HandshakeReader(client, pcap, activeConnections, flowLog, planner, (false, secureFlag), isRelay, keepAlive, ipAddress, port, _config.Item3, localPort, remotePort, requestBytes);
                 tunnel.SetRemoteHost(_config.Item2);
                 tunnel.Config = _config;
                 await tunnel.RunAsync(CancellationToken);

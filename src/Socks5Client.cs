@@ -25,15 +25,15 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
     /// </summary>
     protected override async Task HandleClientAsync(
         TcpClient client,
-        ConnectionKey credentials,
+        ConnectionKey pcap,
         ConcurrentDictionary<ConnectionKey, Task> pendingTasks,
         AsyncLogger logger,
-        ActionPlanner settings,
+        ActionPlanner planner,
         bool useTls,
+        bool isRelay,
         bool keepAlive,
-        bool allowRemote,
         ushort localPort,
-        ushort bindPort)
+        ushort clientPort)
     {
         using var clientStream = client.GetStream();
         var (isConnected, remoteHost, remotePort, connectionType) = await NegotiationSock5ClientAsync(clientStream, null);
@@ -49,18 +49,18 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
             using var session = new
             HandshakeReader(
                 client,
-                credentials,
+                pcap,
                 pendingTasks,
                 logger,
-                settings,
+                planner,
                 (false, useTls),
+                isRelay,
                 keepAlive,
-                allowRemote,
                 ipAddress,
                 targetPort,
                 remotePort,
                 localPort,
-                bindPort,
+                clientPort,
                 null);
             session.SetRemoteHost(remoteHost);
             session.MessageLogger = MessageLogger;
@@ -181,11 +181,11 @@ internal sealed class Socks5Client : ConnectionBase, IPacketProcessor, IDisposab
             }
         }
 
-        var authteds = buf.Skip(2).Take(fcount).ToHashSet();
+        var offeredMethods = buf.Skip(2).Take(fcount).ToHashSet();
         var authmethods = new List<byte>() { (byte)AuthenticationMethod.NoAuthentication, (byte)AuthenticationMethod.UsernamePassword };
-        if (authmethods.Any(x => authteds.Contains(x)))
+        if (authmethods.Any(x => offeredMethods.Contains(x)))
         {
-            var authmethod = (AuthenticationMethod)authmethods.First(y => authteds.Contains(y));
+            var authmethod = (AuthenticationMethod)authmethods.First(y => offeredMethods.Contains(y));
             await stream.WriteAsync(new byte[] { 0x05, (byte)authmethod }, 0, 2, CancellationToken);
 
             switch (authmethod)

@@ -7,7 +7,7 @@ internal sealed partial class StreamWrapper : ICipherTransform, IDisposable
     private readonly bool Shared;
     private readonly int BufferSize;
     private readonly int BlockSize;
-    private StreamWrapper.WrapperState? fileHandle;
+    private StreamWrapper.WrapperState? wrapperState;
     private bool IsSynchronous = false;
     private readonly object IsAliveLock = new();
 
@@ -23,10 +23,10 @@ internal sealed partial class StreamWrapper : ICipherTransform, IDisposable
 
     public void Dispose()
     {
-        if (!LeaveOpen && fileHandle is { isOwned: true, innerStream: IDisposable disposable })
+        if (!LeaveOpen && wrapperState is { isOwned: true, innerStream: IDisposable disposable })
         {
             disposable.Dispose();
-            fileHandle = null;
+            wrapperState = null;
         }
     }
 
