@@ -87,10 +87,9 @@ internal sealed partial class ActionPlanner
         {
             return;
         }
-        (int, TimeSpan) limit = RateLimit;
         // The reported duration is the time left in the window measured from the first request.
         // For example, with a 60 s window and the first request 45 s ago, this gives 15 s.
-        await ReportRateLimitAsync(address, host, limit.Item2.Subtract(DateTime.UtcNow.Subtract(first)));
+        await ReportRateLimitAsync(address, host, RateLimit.Item2.Subtract(DateTime.UtcNow.Subtract(first)));
     }
 
     private static async Task LogRateLimitAsync(IPAddress address, string host, int seconds)

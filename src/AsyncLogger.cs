@@ -31,7 +31,7 @@ internal sealed partial class AsyncLogger : IDisposable
 
     internal async Task FlushAsync()
     {
-        await ((TextWriter)logWriter).FlushAsync();
+        await logWriter.FlushAsync();
     }
 
     internal async Task LogAsync(IPEndPoint sourceEndPoint, IPEndPoint sourceProxyEndPoint, IPEndPoint destinationEndPoint, IPEndPoint destinationProxyEndPoint, string eventName, string protocol, IPEndPoint relayEndPoint, IPEndPoint relayProxyEndPoint, string detail)

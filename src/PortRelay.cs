@@ -64,7 +64,6 @@ internal sealed class PortRelay : ConnectionBase, IPacketProcessor, IDisposable
 			using (StreamReader streamReader = new StreamReader(new UnbufferedReadStream(networkStream)))
 			{
 				string tcpParams = string.Empty;
-				List<string> lines = new List<string>();
 
 				// Reading the TCP stream is blocking. We want to listen as long as the service or the client is running.
 				// Therefor we create a TaskCompletionSource, so we can control when the waiting is completed.
